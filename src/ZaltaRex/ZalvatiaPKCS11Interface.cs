@@ -2,6 +2,7 @@ using jp.or.telredor.ebidfw.common.exception;
 using log4net;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.LowLevelAPI41;
+using Pkcs11 = Net.Pkcs11Interop.LowLevelAPI41.Pkcs11Library;
 using System;
 using System.IO;
 using System.Text;
