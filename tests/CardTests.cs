@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using BrilaNia;
 using Idrix;
 using jp.or.telredor.ebidfw.common.exception;
@@ -75,6 +76,23 @@ namespace Tests
             TestData.Reset(true, TestData.DatDirX86, "name=JPKI_Appli-01\npathSign64=/nonexistent/module.so\npathSign=" + TestData.Module + "\n");
 
             Assert.Equal(TestData.CardCert.GetEncoded(), utils.GetCertificate(TestData.Pin, 0));
+        }
+
+        [Fact]
+        public void CallsFromTwoThreadsOnOneProvider_EachGetTheirResult()
+        {
+            Task<byte[]>[] calls = new Task<byte[]>[8];
+            for (int i = 0; i < calls.Length; i++)
+            {
+                calls[i] = i % 2 == 0
+                    ? Task.Run(() => utils.GetCertificate(TestData.Pin, 0))
+                    : Task.Run(() => utils.Sign(Data, TestData.Pin, 0, "SHA256withRSA"));
+            }
+
+            foreach (var call in calls)
+            {
+                Assert.NotEmpty(call.Result);
+            }
         }
 
         [Fact]

@@ -47,25 +47,26 @@ namespace BrilaNia
         /// <returns>ICカードから取得した証明書のバイナリデータ </returns>
         public byte[] GetCertificate(string pinNo)
         {
-            try
-            {
-                // The interface is obtained only when needed. A device failure during creation is
-                // rethrown as CertificateException, so callers see a certificate error rather than
-                // a device error.
-                if (pkcs11Interface == null)
-                {
-                    pkcs11Interface = ZalvatiaJPKIPKCS11Interface.GetInstance();
-                }
-            }
-            catch (ZaltaRex.ZalvatiaPKCS11DeviceException ex)
-            {
-                throw new CertificateException(ex);
-            }
-
             byte[] cert = null;
-            // Login, read and logout run under one per-provider lock, so calls on the same
-            // provider cannot interleave card sessions.
+            // Obtaining the interface, login, read and logout run under one per-provider lock, so
+            // calls on the same provider cannot interleave card sessions, and none finds the
+            // reference cleared by another.
             lock(_lock) {
+                try
+                {
+                    // The interface is obtained only when needed. A device failure during creation
+                    // is rethrown as CertificateException, so callers see a certificate error rather
+                    // than a device error.
+                    if (pkcs11Interface == null)
+                    {
+                        pkcs11Interface = ZalvatiaJPKIPKCS11Interface.GetInstance();
+                    }
+                }
+                catch (ZaltaRex.ZalvatiaPKCS11DeviceException ex)
+                {
+                    throw new CertificateException(ex);
+                }
+
                 try
                 {
                     pkcs11Interface.Login(pinNo);
@@ -95,23 +96,23 @@ namespace BrilaNia
         /// <returns>ICカードの署名機能から生成した署名データ</returns>
         public byte[] Sing(byte[] argData, string pinNo, string argAlgorithm)
         {
-            try
-            {
-                if (pkcs11Interface == null)
-                {
-                    pkcs11Interface = ZalvatiaJPKIPKCS11Interface.GetInstance();
-                }
-            }
-            catch (ZaltaRex.ZalvatiaPKCS11DeviceException ex)
-            {
-                // This wraps the device failure the same way as GetCertificate, but as
-                // SignatureException.
-                throw new SignatureException(ex);
-            }
-
             byte[] sing = null;
 
             lock(_lock) {
+                try
+                {
+                    if (pkcs11Interface == null)
+                    {
+                        pkcs11Interface = ZalvatiaJPKIPKCS11Interface.GetInstance();
+                    }
+                }
+                catch (ZaltaRex.ZalvatiaPKCS11DeviceException ex)
+                {
+                    // This wraps the device failure the same way as GetCertificate, but as
+                    // SignatureException.
+                    throw new SignatureException(ex);
+                }
+
                 try
                 {
                     // Login処理
@@ -152,7 +153,10 @@ namespace BrilaNia
 
             // The verifier receives a new X509Certificate2 built from argCert rather than argCert
             // itself.
-            return verifyCertInterface.VerifyCert(new X509Certificate2(argCert), argUrlPoint);
+            using (X509Certificate2 cert = new X509Certificate2(argCert))
+            {
+                return verifyCertInterface.VerifyCert(cert, argUrlPoint);
+            }
         }
     }
 }
