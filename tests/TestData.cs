@@ -43,7 +43,7 @@ namespace Tests
             }
         }
 
-        private static AsymmetricCipherKeyPair NewKeys()
+        internal static AsymmetricCipherKeyPair NewKeys()
         {
             var generator = new RsaKeyPairGenerator();
             generator.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
@@ -68,21 +68,27 @@ namespace Tests
             }
         }
 
-        internal static X509Certificate MakeCert(long serial, DateTime notBefore, DateTime notAfter)
+        /// <summary>A certificate issued with the card's key, to the card holder unless a subject and its key are given.</summary>
+        internal static X509Certificate MakeCert(long serial, DateTime notBefore, DateTime notAfter, string subject = "C=JP,CN=JPKI card holder", AsymmetricKeyParameter publicKey = null)
         {
             var generator = new X509V3CertificateGenerator();
-            var name = new X509Name("C=JP,CN=JPKI card holder");
             generator.SetSerialNumber(BigInteger.ValueOf(serial));
-            generator.SetIssuerDN(name);
-            generator.SetSubjectDN(name);
+            generator.SetIssuerDN(new X509Name("C=JP,CN=JPKI card holder"));
+            generator.SetSubjectDN(new X509Name(subject));
             generator.SetNotBefore(notBefore);
             generator.SetNotAfter(notAfter);
-            generator.SetPublicKey(Keys.Public);
+            generator.SetPublicKey(publicKey ?? Keys.Public);
             return generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", Keys.Private));
         }
 
         /// <summary>A DER CRL that lists the given serials as revoked an hour ago.</summary>
         internal static byte[] MakeCrl(DateTime nextUpdate, params long[] revoked)
+        {
+            return MakeCrl(Keys.Private, nextUpdate, revoked);
+        }
+
+        /// <summary>The same CRL, signed with the given key.</summary>
+        internal static byte[] MakeCrl(AsymmetricKeyParameter signer, DateTime nextUpdate, params long[] revoked)
         {
             var generator = new X509V2CrlGenerator();
             generator.SetIssuerDN(CardCert.SubjectDN);
@@ -92,7 +98,7 @@ namespace Tests
             {
                 generator.AddCrlEntry(BigInteger.ValueOf(serial), DateTime.UtcNow.AddHours(-1), CrlReason.KeyCompromise);
             }
-            return generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", Keys.Private)).GetEncoded();
+            return generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", signer)).GetEncoded();
         }
 
         /// <summary>Writes a CRL file for the validation service stand-in and returns its path.</summary>

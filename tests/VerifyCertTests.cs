@@ -1,4 +1,5 @@
 using System;
+using System.Security.Cryptography.X509Certificates;
 using BrilaNia;
 using jp.or.telredor.ebidfw.common.exception;
 using jp.or.telredor.ebidfw.common.utility.crypto;
@@ -32,6 +33,34 @@ namespace Tests
             string url = TestData.ServeCrl(TestData.MakeCrl(DateTime.UtcNow.AddDays(-1)));
 
             Assert.Throws<CRLException>(() => utils.VerifyCert(Good, url));
+        }
+
+        [Fact]
+        public void Crl_NotSignedByTheCertificatesIssuer_IsRefused()
+        {
+            // The list names the issuer but is signed with another key, and leaves the revoked certificate out.
+            string url = TestData.ServeCrl(TestData.MakeCrl(TestData.NewKeys().Private, DateTime.UtcNow.AddDays(7)));
+
+            Assert.Throws<CRLException>(() => utils.VerifyCert(Revoked, url));
+        }
+
+        [Fact]
+        public void Crl_ChecksACertificateWhoseIssuerIsInTheCertificateStore()
+        {
+            byte[] issued = TestData.MakeCert(13, DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(30), "C=JP,CN=bidder", TestData.NewKeys().Public).GetEncoded();
+            var issuer = new X509Certificate2(TestData.CardCert.GetEncoded());
+            var store = new X509Store(StoreName.CertificateAuthority, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(issuer);
+            try
+            {
+                Assert.True(utils.VerifyCert(issued, TestData.ServeCrl(Crl)));
+            }
+            finally
+            {
+                store.Remove(issuer);
+                store.Close();
+            }
         }
 
         [Fact]

@@ -106,8 +106,14 @@ namespace ZaltaRex
             try
             {
                 // Loads the module at the given path. The instance is static, so every subclass
-                // instance shares this one loaded module, and a later Init replaces it.
+                // instance shares this one loaded module, and a later Init replaces it and releases
+                // the one it replaced once the new one is loaded.
+                Pkcs11 previous = pkcs11;
                 pkcs11 = new Pkcs11(argDllName, false);
+                if (previous != null)
+                {
+                    previous.Dispose();
+                }
 
                 CK_C_INITIALIZE_ARGS _InitArgs = new CK_C_INITIALIZE_ARGS();
                 // Lets the module use the operating system's own locking, since no mutex callbacks

@@ -152,6 +152,31 @@ namespace ZaltaRex
                 throw new CRLException("解析したCRLがnull");
             }
 
+            // CRLの発行者と署名を検証する。
+            // 発行者の公開鍵は、証明書ストアから組み立てた証明書チェーンの発行者証明書（自己署名の
+            // 証明書では証明書自身）から取り、その鍵で証明書の署名も検証できることを確かめる。
+            var bCertificate = DotNetUtilities.FromX509Certificate(argCert);
+            if (!crl.IssuerDN.Equivalent(bCertificate.IssuerDN))
+            {
+                throw new CRLException("CRLの発行者が証明書の発行者と異なる.");
+            }
+            try
+            {
+                using (X509Chain chain = new X509Chain())
+                {
+                    chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                    chain.Build(argCert);
+                    X509Certificate2 issuer = chain.ChainElements[Math.Min(1, chain.ChainElements.Count - 1)].Certificate;
+                    var issuerKey = DotNetUtilities.FromX509Certificate(issuer).GetPublicKey();
+                    bCertificate.Verify(issuerKey);
+                    crl.Verify(issuerKey);
+                }
+            }
+            catch (GeneralSecurityException e)
+            {
+                throw new CRLException(e);
+            }
+
             //現在の時間
             DateTime now = DateTime.Now;
             logger.Debug("now:" + now.ToLongDateString());

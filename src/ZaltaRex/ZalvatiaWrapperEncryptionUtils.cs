@@ -255,8 +255,11 @@ namespace ZaltaRex
                 }
                 logger.Debug("-argUrlPoint:\n" + argUrlPoint);
             }
-            X509Certificate2 x509Cert = new X509Certificate2(argCert);
-            bool result = provider.VerifyCert(x509Cert, argUrlPoint);
+            bool result;
+            using (X509Certificate2 x509Cert = new X509Certificate2(argCert))
+            {
+                result = provider.VerifyCert(x509Cert, argUrlPoint);
+            }
             if (result)
             {
                 logger.Debug("***証明書検証成功.");
