@@ -62,7 +62,7 @@ namespace BrilaNia
                         pkcs11Interface = ZalvatiaJPKIPKCS11Interface.GetInstance();
                     }
                 }
-                catch (ZaltaRex.ZalvatiaPKCS11DeviceException ex)
+                catch (ZalvatiaPKCS11DeviceException ex)
                 {
                     throw new CertificateException(ex);
                 }
@@ -106,7 +106,7 @@ namespace BrilaNia
                         pkcs11Interface = ZalvatiaJPKIPKCS11Interface.GetInstance();
                     }
                 }
-                catch (ZaltaRex.ZalvatiaPKCS11DeviceException ex)
+                catch (ZalvatiaPKCS11DeviceException ex)
                 {
                     // This wraps the device failure the same way as GetCertificate, but as
                     // SignatureException.

@@ -73,7 +73,7 @@ namespace BrilaNia
             } catch (Exception ex) {
                 // Any failure in marshalling or the native call, including a missing DLL, becomes
                 // CertificateException.
-                throw new jp.or.telredor.ebidfw.common.exception.CertificateException(ex);
+                throw new CertificateException(ex);
             }
 
             // Only 200 yields true. Revoked, applied and hold yield false. The two client validity
@@ -106,7 +106,7 @@ namespace BrilaNia
                     // All other codes, including the 6xx and 7xx values listed below, throw
                     // EbCertificateIOException. A value outside the enum prints as its number,
                     // finds no resource, and reads "Unknown code".
-                    throw new jp.or.telredor.ebidfw.common.exception.EbCertificateIOException(GetMessage((int)retvalue, retvalue.ToString()));
+                    throw new EbCertificateIOException(GetMessage((int)retvalue, retvalue.ToString()));
                         //JPKI_SERVER_VERIFY_ERROR, 認可証明書の署名検証に失敗 （CVSでは不明） 
                         //JPKI_SERVER_EXPIRED_ERROR, 認可証明書の有効期限切れ
                         //JPKI_SERVER_DATA_ERROR, 認可証明書の形式エラー
@@ -139,7 +139,7 @@ namespace BrilaNia
         /// <returns>メッセージ内容</returns>
         protected override String GetMessage(int code, String msgKey)
         {
-            System.Resources.ResourceManager resManager = BrilaNia.Properties.Resources.ResourceManager;
+            System.Resources.ResourceManager resManager = Resources.ResourceManager;
             // The result has the form "[code][message]". For example, 607 gives "[607][<resource
             // text>]".
             StringBuilder buf = new StringBuilder("[" + code + "]");
@@ -330,8 +330,7 @@ namespace BrilaNia
         {
             // This calls the native JPKIConfirm with the cdecl convention. certData.data must
             // remain pinned for the whole call.
-            JPKIConfirmReturn retvalue = JPKIConfirm(ref certData);
-            return retvalue;
+            return JPKIConfirm(ref certData);
         }
     }
 }

@@ -497,7 +497,7 @@ namespace ZaltaRex
             if (rv != CKR.CKR_OK)
             {
                 logger.Debug("ダイジェスト生成初期化失敗(" + rv + ").");
-                throw new jp.or.telredor.ebidfw.common.exception.SignatureException("ダイジェスト生成初期化失敗(" + rv + ").");
+                throw new SignatureException("ダイジェスト生成初期化失敗(" + rv + ").");
             }
 
             rv = pkcs11.C_DigestUpdate(session, argData, Convert.ToUInt32(argData.Length));
@@ -505,7 +505,7 @@ namespace ZaltaRex
             if (rv != CKR.CKR_OK)
             {
                 logger.Debug("ダイジェスト生成失敗(" + rv + ").");
-                throw new jp.or.telredor.ebidfw.common.exception.SignatureException("ダイジェスト生成失敗(" + rv + ").");
+                throw new SignatureException("ダイジェスト生成失敗(" + rv + ").");
             }
 
             uint workDigestLength = 0;
@@ -516,7 +516,7 @@ namespace ZaltaRex
             if (rv != CKR.CKR_OK)
             {
                 logger.Debug("ダイジェストサイズ取得失敗(" + rv + ").");
-                throw new jp.or.telredor.ebidfw.common.exception.SignatureException("ダイジェストサイズ取得失敗(" + rv + ").");
+                throw new SignatureException("ダイジェストサイズ取得失敗(" + rv + ").");
             }
 
             byte[] workDigest = new byte[workDigestLength];
@@ -526,7 +526,7 @@ namespace ZaltaRex
             if (rv != CKR.CKR_OK)
             {
                 logger.Debug("ダイジェスト取得失敗(" + rv + ").");
-                throw new jp.or.telredor.ebidfw.common.exception.SignatureException("ダイジェスト取得失敗(" + rv + ").");
+                throw new SignatureException("ダイジェスト取得失敗(" + rv + ").");
             }
 
             if (logger.IsDebugEnabled)
@@ -541,8 +541,8 @@ namespace ZaltaRex
             uint digestLength = Convert.ToUInt32(digestHeaderLength + workDigestLength);
             byte[] digestValue = new byte[digestLength];
 
-            System.Buffer.BlockCopy(digestHeader, 0, digestValue, 0, digestHeaderLength);
-            System.Buffer.BlockCopy(workDigest, 0, digestValue, digestHeaderLength, Convert.ToInt32(workDigestLength));
+            Buffer.BlockCopy(digestHeader, 0, digestValue, 0, digestHeaderLength);
+            Buffer.BlockCopy(workDigest, 0, digestValue, digestHeaderLength, Convert.ToInt32(workDigestLength));
 
             if (logger.IsDebugEnabled)
             {
@@ -559,7 +559,7 @@ namespace ZaltaRex
             if (rv != CKR.CKR_OK)
             {
                 logger.Debug("署名処理初期化失敗(" + rv + ").");
-                throw new jp.or.telredor.ebidfw.common.exception.SignatureException("署名処理初期化失敗(" + rv + ").");
+                throw new SignatureException("署名処理初期化失敗(" + rv + ").");
             }
 
             uint signatureLength = 0;
@@ -570,7 +570,7 @@ namespace ZaltaRex
             if (rv != CKR.CKR_OK)
             {
                 logger.Debug("署名値サイズ取得失敗(" + rv + ").");
-                throw new jp.or.telredor.ebidfw.common.exception.SignatureException("署名値サイズ取得失敗(" + rv + ").");
+                throw new SignatureException("署名値サイズ取得失敗(" + rv + ").");
             }
 
             byte[] signature = new byte[signatureLength];
@@ -579,7 +579,7 @@ namespace ZaltaRex
             if (rv != CKR.CKR_OK)
             {
                 logger.Debug("署名失敗(" + rv + ").");
-                throw new jp.or.telredor.ebidfw.common.exception.SignatureException("署名失敗(" + rv + ").");
+                throw new SignatureException("署名失敗(" + rv + ").");
             }
 
             return signature;
@@ -675,7 +675,7 @@ namespace ZaltaRex
 
                 // Labels are decoded as ASCII. Only one trailing NUL is removed before the
                 // comparison.
-                String str = System.Text.Encoding.ASCII.GetString(label);
+                String str = Encoding.ASCII.GetString(label);
 
                 // 最後の"\0"を取る
                 if (str.EndsWith("\0"))

@@ -222,7 +222,7 @@ namespace ZaltaRex
         {
             try
             {
-                var bCertificate = Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(certificate);
+                var bCertificate = DotNetUtilities.FromX509Certificate(certificate);
                 bCertificate.CheckValidity();
             }
             catch (Org.BouncyCastle.Security.Certificates.CertificateExpiredException e)

@@ -85,7 +85,7 @@ namespace ZaltaRex
             byte[] digest = null;
             try
             {
-                var md = Org.BouncyCastle.Security.DigestUtilities.GetDigest(argAlgorithm);
+                var md = DigestUtilities.GetDigest(argAlgorithm);
                 // ハッシュ化するデータを渡す
                 md.BlockUpdate(argDataBytes, 0, argDataBytes.Length);
                 //ハッシュ値を計算する
