@@ -96,7 +96,7 @@ namespace BrilaNia
         /// <returns>ICカードの署名機能から生成した署名データ</returns>
         public byte[] Sing(byte[] argData, string pinNo, string argAlgorithm)
         {
-            byte[] sing = null;
+            byte[] signature = null;
 
             lock(_lock) {
                 try
@@ -121,7 +121,7 @@ namespace BrilaNia
                     #region PKCS11Interface.Signメソッドコール
                     // argAlgorithm is passed through unchanged; the documented values are "SHA-1"
                     // and "SHA-256".
-                    sing = pkcs11Interface.Sign(argData, argAlgorithm);
+                    signature = pkcs11Interface.Sign(argData, argAlgorithm);
                     #endregion
 
                 }
@@ -132,7 +132,7 @@ namespace BrilaNia
                     pkcs11Interface = null;
                 }
             }
-            return sing;
+            return signature;
         }
 
         /// <summary>
