@@ -7,8 +7,8 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Digest, symmetric key, encrypt and decrypt, version: the jobs that need no card.</summary>
-    public class SoftwareJobsTests
+    /// <summary>Digest, symmetric key, encrypt and decrypt, version: the calls that need no card.</summary>
+    public class SoftwareCallsTests
     {
         private static readonly byte[] Data = Encoding.UTF8.GetBytes("入札書データ");
         private readonly EbEncryptionUtils utils = new ZalvatiaJPKIWrapperEncryptionUtils();
